@@ -20,7 +20,6 @@ using System.Threading;
 using MiviTia.Model;
 using System.Windows.Interop;
 using IOPath = System.IO.Path;
-using MiviTia.SLang;
 using System.Globalization;
 
 namespace MiviTia

@@ -21,6 +21,11 @@ namespace MiviTia.Helper{
         private static BTDeviceService instance = new BTDeviceService();
         public static BTDeviceService Instance { get { return instance; } }
 
+        /// <summary>
+        /// The protection level the last pairing ended with.
+        /// </summary>
+        public static DevicePairingProtectionLevel PairingResultingProtectionLevel;
+
         public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added;
         public event TypedEventHandler<DeviceWatcher, Object> EnumerationCompleted;
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed;
@@ -70,6 +75,20 @@ namespace MiviTia.Helper{
             ClearDevice();
 
             deviceWatcher.Start();
+        }
+
+        /// <summary>
+        /// Stops the watcher while it runs; its Stopped handler then clears the list.
+        /// </summary>
+        public void StopWatcher()
+        {
+            if (deviceWatcher != null)
+            {
+                if (deviceWatcher.Status == DeviceWatcherStatus.Started || deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
+                {
+                    deviceWatcher.Stop();
+                }
+            }
         }
 
         /// <summary>

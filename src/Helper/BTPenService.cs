@@ -18,10 +18,6 @@ using System.Threading;
 
 namespace MiviTia.Helper
 {
-    public delegate void DeviceConnectionUpdatedHandler(bool isConnected);
-    public delegate void PenGattServiceEnabledHandler(bool isEnabled);
-    public delegate void PenBatteryLevelChangedHandler(uint batterylevel);
-
     public sealed partial class VELVEROPenService
     {
         private const int CHARACTERISTIC_INDEX = 0;
@@ -346,6 +342,45 @@ namespace MiviTia.Helper
         public void StartDeviceConnectionWatcherFirst()
         {
             StartDeviceConnectionWatcher();
+        }
+
+        private void StartDeviceConnectionWatcher()
+        {
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) StartDeviceConnectionWatcher");
+            // One watcher serves the process and keeps running across disconnects, so the pen's
+            // reconnect is seen through it.
+            if (gattConnctionWatcher != null)
+            {
+                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) StartDeviceConnectionWatcher already started");
+                return;
+            }
+            // Watches every device container; the handlers pick out the pen by its container id.
+            gattConnctionWatcher = PnpObject.CreateWatcher(PnpObjectType.DeviceContainer, new string[] { "System.Devices.Connected" }, String.Empty);
+            gattConnctionWatcher.Updated += gattConnctionWatcher_Updated;
+            gattConnctionWatcher.Removed += gattConnctionWatcher_Removed;
+            gattConnctionWatcher.Start();
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) StartDeviceConnectionWatcher");
+        }
+
+        /// <summary>
+        /// Undoes what InitializeServiceAsync set up, so that the next call binds again. The
+        /// connection watcher is left running.
+        /// </summary>
+        private void DeInitializeServiceAsync()
+        {
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) DeInitializeServiceAsync");
+            if (battCharacteristic != null)
+            {
+                battCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+                battCharacteristic = null;
+            }
+            if (service != null)
+            {
+                service.Dispose();
+                service = null;
+            }
+            IsServiceInitialized = false;
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) DeInitializeServiceAsync");
         }
 
         private async void gattConnctionWatcher_Removed(PnpObjectWatcher sender, PnpObjectUpdate args)

@@ -23,8 +23,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Storage.Streams;
 using Windows.Devices.Enumeration.Pnp;
 
-using keepScreenOn;
-
 namespace MiviTia.Page
 {
     /// <summary>

@@ -135,7 +135,8 @@ namespace MiviTia.Page
             // so it never stacks up over repeated attempts.
             pairingObj.PairingRequested += PairingRequestedHandler;
 
-            DevicePairingResult result = await pairingObj.PairAsync();
+            DevicePairingResult result = await pairingObj.PairAsync(DevicePairingKinds.ConfirmOnly | DevicePairingKinds.ConfirmPinMatch);
+            BTDeviceService.PairingResultingProtectionLevel = result.ProtectionLevelUsed;
             switch (result.Status)
             {
                 case DevicePairingResultStatus.Paired:
