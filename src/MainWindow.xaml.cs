@@ -69,12 +69,14 @@ namespace MiviTia
             VELVEROPenService.Instance.PenBatteryLevelChanged += Instance_PenBatteryLevelChanged;
 
             // This is not awaited. Connection discovery runs alongside the rest of the constructor
-            // and Loaded, and may finish before or after the tray icon exists.
+            // and MainWindow_Loaded's work, and may finish before or after the tray icon exists.
             InitBTPenConnection().ConfigureAwait(true);
 
             SetLanguageDictionary();
 
-            this.Loaded += MainWindow_Loaded;
+            // The window stays hidden, so it is never shown and its Loaded event never fires: the
+            // start-up work runs from here instead.
+            MainWindow_Loaded(this, null);
         }
 
         /// <summary>
@@ -474,8 +476,9 @@ namespace MiviTia
                 Text = "SynoRel Pen Manager",
             };
 
-            //Update tray icon state
+            //Update tray icon state; forced, so that a NotExist status still sets an icon
             VELVEROPenLogger.Logger("__jdoe call UpdateConnectionStatusTrayIcon");
+            _updateFirstime = true;
             await UpdateConnectionStatusTrayIconAsync(_penStatus);
 
             trayIcon.Visible = true;

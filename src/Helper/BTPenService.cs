@@ -220,16 +220,17 @@ namespace MiviTia.Helper
                         {
                             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] Access to the device is denied, because the application was not granted access");
                         }
-                        // _initing is cleared only on this path; if the container id does not
-                        // match or an exception is thrown, it stays true and later calls return
-                        // early.
-                        _initing = false;
                     }
                 }
                 catch (Exception ex)
                 {
                     MiviTia.SCommon.VELVEROPenLogger.Logger("ERROR: Accessing your device failed!");
                     MiviTia.SCommon.VELVEROPenLogger.Logger(ex.Message);
+                }
+                finally
+                {
+                    // Cleared on every path, so a failed attempt does not block later calls.
+                    _initing = false;
                 }
             }
 
@@ -330,9 +331,10 @@ namespace MiviTia.Helper
             // throw here, and nothing in this handler catches it.
             DataReader.FromBuffer(args.CharacteristicValue).ReadBytes(data);
 
+            // Stored before the delegate is called, since its subscribers read BatteryLevel.
+            BatteryLevel = data[0];
             //call the battery level changed delegate
             PenBatteryLevelChanged(data[0]);
-            BatteryLevel = data[0];
 
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTService] Characteristic_ValueChanged batterLevel: #############: " + BatteryLevel.ToString());
 
@@ -456,12 +458,11 @@ namespace MiviTia.Helper
                     return;
                 }
 
-                // Record the new state before the container-id check, so changes on other devices
-                // also move IsPenConnected.
-                IsPenConnected = _isConnected;
-
                 if (deviceContainerId == args.Id)
                 {
+                    // Only the pen's own container moves IsPenConnected.
+                    IsPenConnected = _isConnected;
+
                     if (_isConnected)
                     {
                         // Re-enumerate Battery Service interfaces on reconnect because the
