@@ -481,6 +481,9 @@ namespace MiviTia
             _updateFirstime = true;
             await UpdateConnectionStatusTrayIconAsync(_penStatus);
 
+            trayIcon.ContextMenuStrip = new ContextMenuStrip();
+            trayIcon.ContextMenuStrip.Items.Add(ResDictionary.Instance.GetText("SAS_BTN_BLUETOOTH_SETTINGS"), null, (s, e) => new BTPairingWindow().Show());
+
             trayIcon.Visible = true;
             trayIcon.Click += TrayIcon_Click;
 
@@ -489,6 +492,12 @@ namespace MiviTia
         private void TrayIcon_Click(object sender, EventArgs e)
         {
             VELVEROPenLogger.Logger("[BTMainW] TrayIcon_Click (+)");
+
+            // A right-click opens the context menu, not the popup.
+            if (e is System.Windows.Forms.MouseEventArgs mouseEvent && mouseEvent.Button == MouseButtons.Right)
+            {
+                return;
+            }
 
             // A click is dropped while an earlier click still holds the semaphore.
             if (_semaphone.CurrentCount <= 0)

@@ -28,7 +28,7 @@ namespace MiviTia.Page
         private bool IsWatcherNeedStart = false;
         private bool _isBTPairingTyring;
         private bool _isPINConfirmed;
-        private AutoResetEvent auto;
+        private AutoResetEvent auto = new AutoResetEvent(false);
 
         public BTPairingWindow()
         {
@@ -180,13 +180,22 @@ namespace MiviTia.Page
                     break;
 
                 case DevicePairingKinds.ConfirmPinMatch:
-                    args.GetDeferral();
+                    var deferral = args.GetDeferral();
                     _isPINConfirmed = false;
+                    // The user is asked on the window's thread, while this pairing thread waits
+                    // for the answer.
+                    this.Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        _isPINConfirmed = MessageBox.Show(this, "Does this PIN match the one shown on the device?\r\n\r\n" + args.Pin,
+                            args.DeviceInformation.Name, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+                        auto.Set();
+                    }));
                     auto.WaitOne();
                     if (_isPINConfirmed)
                     {
                         args.Accept(args.Pin);
                     }
+                    deferral.Complete();
 
                     break;
 
