@@ -68,8 +68,9 @@ namespace MiviTia
             VELVEROPenService.Instance.PenGattServiceEnabled += Instance_PenGattServiceEnabled;
             VELVEROPenService.Instance.PenBatteryLevelChanged += Instance_PenBatteryLevelChanged;
 
-            // This is not awaited. Connection discovery runs alongside the rest of the constructor
-            // and MainWindow_Loaded's work, and may finish before or after the tray icon exists.
+            // This is not awaited. Its awaits resume on this window's thread only after the
+            // constructor has returned, so the tray icon that MainWindow_Loaded creates below
+            // exists by then.
             InitBTPenConnection().ConfigureAwait(true);
 
             SetLanguageDictionary();
@@ -198,8 +199,8 @@ namespace MiviTia
             VELVEROPenLogger.Logger("[BTMainW] Instance_PenBatteryLevelChanged +");
             VELVEROPenLogger.Logger(batterLevel.ToString());
 
-            // LOW_BATTERY
-            if (_penStatus == VELVEROPenStatus.Connected)
+            // LOW_BATTERY; a pen that connected while low has _penStatus Connected_Low_Battery
+            if (_penStatus == VELVEROPenStatus.Connected || _penStatus == VELVEROPenStatus.Connected_Low_Battery)
             {
                 //Max value is 100
                 if (batterLevel > 0 && batterLevel < 10)
@@ -229,6 +230,7 @@ namespace MiviTia
                         VELVEROPenLogger.Logger("[BTMainW] Instance_PenBatteryLevelChanged Connected!");
 
                         Settings.Instance.BatteryLow = false;
+                        _penStatus = VELVEROPenStatus.Connected;
                         VELVEROPenLogger.Logger("__jdoe call UpdateConnectionStatusTrayIcon");
                         UpdateConnectionStatusTrayIconAsync(_penStatus).ConfigureAwait(true);
                     }
@@ -282,6 +284,9 @@ namespace MiviTia
                             else
                             {
                                 await VELVEROPenService.Instance.InitializeServiceAsync(deviceInformation);
+                                // Removed first, since a GATT-enabled event may run this while the
+                                // constructor's call is still awaiting.
+                                VELVEROPenService.Instance.DeviceConnectionUpdated -= OnDeviceConnectionUpdated;
                                 VELVEROPenService.Instance.DeviceConnectionUpdated += OnDeviceConnectionUpdated;
                                 VELVEROPenService.Instance.SetDeviceContainerId(deviceInformation);
                                 VELVEROPenLogger.Logger("[BTMainW] StartBTPenWatcher - device Count > 0");
@@ -622,10 +627,10 @@ namespace MiviTia
                             else
                             {
                                 VELVEROPenLogger.Logger("[BTMainW] UpdateConnectionStatusTrayIcon -  Connected_Low_Battery ");
-                                // The battery has recovered, so the icon blinks from connected to
-                                // low and ends on the low icon.
+                                // The battery has recovered, so the icon blinks from low to
+                                // connected and ends on the connected icon.
                                 _keepAliveBlinkingIcon = true;
-                                iconConnect = new System.Drawing.Icon[] { Properties.Resources.pen_connected_ico, Properties.Resources.pen_low_ico };
+                                iconConnect = new System.Drawing.Icon[] { Properties.Resources.pen_low_ico, Properties.Resources.pen_connected_ico };
                                 BlinkingIcon(iconConnect);
                             }
                             break;
@@ -641,11 +646,8 @@ namespace MiviTia
                             else
                             {
                                 trayIcon.Icon = Properties.Resources.pen_connected_ico;
+                                BTMainStatusWindow.Instance.PenStatus = VELVEROPenStatus.Connected;
                             }
-
-                            // This runs after either branch, so the popup status ends as Connected
-                            // even when the battery is low.
-                            BTMainStatusWindow.Instance.PenStatus = VELVEROPenStatus.Connected;
                             break;
                     }
                     break;
@@ -663,8 +665,8 @@ namespace MiviTia
                     VELVEROPenLogger.Logger("[BTMainW] UpdateConnectionStatusTrayIcon -  Connected_Low_Battery ");
                     VELVEROPenLogger.Logger(string.Format("[BTMainW] UpdateConnectionStatusTrayIcon -  _saveLastStatus {0} ", _saveLastStatus));
                     // The blink pair goes from the older status (_saveLastStatus) to the low icon.
-                    // When the older status is Connected, the icon only changes if the previous
-                    // status was NotExist. Otherwise the current tray icon is kept.
+                    // When the older status is Connected, the icon blinks only if the previous
+                    // status was NotExist. Otherwise the low icon is set at once.
                     switch (_saveLastStatus)
                     {
                         case VELVEROPenStatus.Paired:
@@ -683,6 +685,10 @@ namespace MiviTia
                                 _keepAliveBlinkingIcon = true;
                                 iconConnectLow = new System.Drawing.Icon[] { Properties.Resources.pen_not_paired_ico, Properties.Resources.pen_low_ico };
                                 BlinkingIcon(iconConnectLow);
+                            }
+                            else
+                            {
+                                trayIcon.Icon = Properties.Resources.pen_low_ico;
                             }
                             break;
                         default:
@@ -775,7 +781,7 @@ namespace MiviTia
             long lTimeWindowLogon = 0;
             try
             {
-                EventLog myLog = new EventLog { Log = "System" };
+                using EventLog myLog = new EventLog { Log = "System" };
                 // The log is scanned from the newest entry, so the most recent winlogon entry
                 // wins. The source comparison ignores case.
                 for (int i = myLog.Entries.Count - 1; i >= 0; i--)

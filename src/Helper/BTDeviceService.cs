@@ -46,7 +46,7 @@ namespace MiviTia.Helper{
         {
             if (deviceWatcher != null)
             {
-                if (deviceWatcher.Status == DeviceWatcherStatus.Started)
+                if (deviceWatcher.Status == DeviceWatcherStatus.Started || deviceWatcher.Status == DeviceWatcherStatus.EnumerationCompleted)
                 {
                     return;
                 }

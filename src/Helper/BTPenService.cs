@@ -210,9 +210,9 @@ namespace MiviTia.Helper
 
                         if (service != null)
                         {
-                            // Marked initialised before notifications are configured, so a failure
-                            // while configuring still blocks a retry until the service is torn
-                            // down.
+                            // Marked initialised before notifications are configured; a failure
+                            // while configuring tears the service down again, so a later call
+                            // retries.
                             IsServiceInitialized = true;
                             await ConfigureServiceForNotificationsAsync().ConfigureAwait(true);
                         }
@@ -316,6 +316,7 @@ namespace MiviTia.Helper
             {
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] ConfigureServiceForNotificationsAsync  - Exception is occurred!");
             MiviTia.SCommon.VELVEROPenLogger.Logger(ex.Message);
+            DeInitializeServiceAsync();
             }
 
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) ConfigureServiceForNotificationsAsync");

@@ -219,10 +219,10 @@ namespace MiviTia.Page
                 {
                     if (deviceInfo.Name.IndexOf("Galaxy SynoRel Pen") != -1)
                     {
-                        // This subscription is added every time a matching pen is found, including
-                        // on each PenGattServiceEnabled event and for each matching device.
-                        // Nothing in this class removes it, so a later connection change calls the
-                        // handler once per subscription.
+                        // This runs every time a matching pen is found, including on each
+                        // PenGattServiceEnabled event, so the handler is removed first and stays
+                        // subscribed once.
+                        VELVEROPenService.Instance.DeviceConnectionUpdated -= OnDeviceConnectionUpdated;
                         VELVEROPenService.Instance.DeviceConnectionUpdated += OnDeviceConnectionUpdated;
 
                         VELVEROPenLogger.Logger("[BTMainStatus] StartBTPenWatcher - deviceId: {" + deviceInfo.Properties["System.Devices.ContainerId"] + "}");
@@ -400,26 +400,33 @@ namespace MiviTia.Page
                     return;
                 }
 
-                // The semaphore is only released after GetDeviceInfomation completes. If that call
-                // throws, the release is never reached and every later burst is dropped by the
-                // check above.
+                // The semaphore is released once GetDeviceInfomation has completed or thrown.
                 await _semaphone.WaitAsync();
-
-                // The counter and timer are reset before the awaited read, so clicks made while it
-                // runs start a fresh burst instead of adding to this one.
-                _mouseLeftClick = 0;
-
-                _isTimerStart = false;
-                _dispatcherTimer.Stop();
-
-                await VELVEROPenService.Instance.GetDeviceInfomation();
-
-                if (MouseClickBatteryIcon != null)
+                try
                 {
-                    MouseClickBatteryIcon(true);
-                }
+                    // The counter and timer are reset before the awaited read, so clicks made while it
+                    // runs start a fresh burst instead of adding to this one.
+                    _mouseLeftClick = 0;
 
-                _semaphone.Release();
+                    _isTimerStart = false;
+                    _dispatcherTimer.Stop();
+
+                    await VELVEROPenService.Instance.GetDeviceInfomation();
+
+                    if (MouseClickBatteryIcon != null)
+                    {
+                        MouseClickBatteryIcon(true);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    VELVEROPenLogger.Logger("[BTMainStatus] BatteryIcon_MouseDown - Exception is occurred!!!");
+                    VELVEROPenLogger.Logger(ex.Message);
+                }
+                finally
+                {
+                    _semaphone.Release();
+                }
             }
         }
     }

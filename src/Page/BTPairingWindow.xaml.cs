@@ -135,7 +135,7 @@ namespace MiviTia.Page
             // so it never stacks up over repeated attempts.
             pairingObj.PairingRequested += PairingRequestedHandler;
 
-            DevicePairingResult result = await pairingObj.PairAsync(DevicePairingKinds.ConfirmOnly | DevicePairingKinds.ConfirmPinMatch);
+            DevicePairingResult result = await pairingObj.PairAsync(DevicePairingKinds.ConfirmOnly | DevicePairingKinds.ProvidePin | DevicePairingKinds.ConfirmPinMatch);
             BTDeviceService.PairingResultingProtectionLevel = result.ProtectionLevelUsed;
             switch (result.Status)
             {
@@ -160,8 +160,10 @@ namespace MiviTia.Page
                     break;
             }
             pairingObj.PairingRequested -= PairingRequestedHandler;
-            // The buttons are re-enabled for every result status, including AccessDenied and
-            // Failed.
+            // The operation ends and the buttons are re-enabled for every result status,
+            // including AccessDenied and Failed, and the text shows the pairing state again.
+            bti.PairingOperationState = DeviceItemViewModel.ParingState.Done;
+            bti.UpdateParingStateMessage();
             bti.IsPairButtonEnabled = true;
             bti.IsUnpairButtonEnabled = true;
         }
@@ -176,7 +178,19 @@ namespace MiviTia.Page
                     break;
 
                 case DevicePairingKinds.ProvidePin:
-                    args.GetDeferral();
+                    var pinDeferral = args.GetDeferral();
+                    string pin = null;
+                    // The user types the PIN on the window's thread, while this pairing thread waits
+                    // for it; an empty answer declines the pairing.
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        pin = Microsoft.VisualBasic.Interaction.InputBox("Enter the PIN for this device.", args.DeviceInformation.Name);
+                    }));
+                    if (!string.IsNullOrEmpty(pin))
+                    {
+                        args.Accept(pin);
+                    }
+                    pinDeferral.Complete();
                     break;
 
                 case DevicePairingKinds.ConfirmPinMatch:
