@@ -402,15 +402,16 @@ namespace MiviTia.Page
 
                 // The semaphore is released once GetDeviceInfomation has completed or thrown.
                 await _semaphone.WaitAsync();
+
+                // The counter and timer are reset before the awaited read, so clicks made while it
+                // runs start a fresh burst instead of adding to this one.
+                _mouseLeftClick = 0;
+
+                _isTimerStart = false;
+                _dispatcherTimer.Stop();
+
                 try
                 {
-                    // The counter and timer are reset before the awaited read, so clicks made while it
-                    // runs start a fresh burst instead of adding to this one.
-                    _mouseLeftClick = 0;
-
-                    _isTimerStart = false;
-                    _dispatcherTimer.Stop();
-
                     await VELVEROPenService.Instance.GetDeviceInfomation();
 
                     if (MouseClickBatteryIcon != null)
