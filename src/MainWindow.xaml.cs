@@ -44,11 +44,11 @@ namespace MiviTia
         string projectPath = "pack://Application:,,,/MiviTia;component/Resources/";
 
         string path = @"HKEY_CURRENT_USER\SOFTWARE\Quavilor\SynoRel Pen Manager";
-        private SemaphoreSlim _semaphone = new SemaphoreSlim(1);
+        private SemaphoreSlim _semaphore = new SemaphoreSlim(1);
         private EventLog _eventLogPower = null;
 
         private bool _isLowUpdated = false;
-        private bool _updateFirstime = false;
+        private bool _updateFirstTime = false;
 
         private bool _keepAliveBlinkingIcon = false;
 
@@ -59,7 +59,7 @@ namespace MiviTia
             _penStatus = VELVEROPenStatus.NotExist;
             _isBlinking = false;
             _isLowUpdated = false;
-            _updateFirstime = false;
+            _updateFirstTime = false;
 
             Model.Settings.Instance.ConnectionState = VELVEROPenStatus.NotExist;
 
@@ -98,7 +98,7 @@ namespace MiviTia
             try
             {
                 _eventLogPower = new EventLog { Log = "System" };
-                _eventLogPower.EntryWritten += OnEntryWriten_EventLogPower;
+                _eventLogPower.EntryWritten += OnEntryWritten_EventLogPower;
                 // Listen for entries being written to the log.
                 _eventLogPower.EnableRaisingEvents = true;
             }
@@ -155,7 +155,7 @@ namespace MiviTia
             return resDict;
         }
 
-        public void OnEntryWriten_EventLogPower(object s, EntryWrittenEventArgs e)
+        public void OnEntryWritten_EventLogPower(object s, EntryWrittenEventArgs e)
         {
             switch (e.Entry.InstanceId)
             {
@@ -194,16 +194,16 @@ namespace MiviTia
 
             }
         }
-        private void Instance_PenBatteryLevelChanged(UInt32 batterLevel)
+        private void Instance_PenBatteryLevelChanged(UInt32 batteryLevel)
         {
             VELVEROPenLogger.Logger("[BTMainW] Instance_PenBatteryLevelChanged +");
-            VELVEROPenLogger.Logger(batterLevel.ToString());
+            VELVEROPenLogger.Logger(batteryLevel.ToString());
 
             // LOW_BATTERY; a pen that connected while low has _penStatus Connected_Low_Battery
             if (_penStatus == VELVEROPenStatus.Connected || _penStatus == VELVEROPenStatus.Connected_Low_Battery)
             {
                 //Max value is 100
-                if (batterLevel > 0 && batterLevel < 10)
+                if (batteryLevel > 0 && batteryLevel < 10)
                 {
                     // The low icon update is sent only once per dip below 10. A later reading of
                     // 10 or more, or 0, clears _isLowUpdated.
@@ -244,7 +244,7 @@ namespace MiviTia
             {
                 trayIcon.BalloonTipTitle = "Pen";
                 trayIcon.BalloonTipText
-                   = string.Format("Battery Level : {0}%", batterLevel);
+                   = string.Format("Battery Level : {0}%", batteryLevel);
                 trayIcon.ShowBalloonTip(1000);
             }
             VELVEROPenLogger.Logger("[BTMainW] Instance_PenBatteryLevelChanged -");
@@ -376,7 +376,7 @@ namespace MiviTia
                     await UpdateConnectionStatusTrayIconAsync(_penStatus);
                     // With no devices at all, state is reset so the next status always redraws
                     // from NotExist.
-                    _updateFirstime = true;
+                    _updateFirstTime = true;
 
                     VELVEROPenLogger.Logger("[BTMainW] _jdoe call reset state when pen disconnected");
                     ResetState();
@@ -388,7 +388,7 @@ namespace MiviTia
 
         private void ResetState()
         {
-            _updateFirstime = true;
+            _updateFirstTime = true;
             _penStatus = VELVEROPenStatus.NotExist;
             _lastStatus = _penStatus;
             _saveLastStatus = _penStatus;
@@ -483,7 +483,7 @@ namespace MiviTia
 
             //Update tray icon state; forced, so that a NotExist status still sets an icon
             VELVEROPenLogger.Logger("__jdoe call UpdateConnectionStatusTrayIcon");
-            _updateFirstime = true;
+            _updateFirstTime = true;
             await UpdateConnectionStatusTrayIconAsync(_penStatus);
 
             trayIcon.ContextMenuStrip = new ContextMenuStrip();
@@ -505,7 +505,7 @@ namespace MiviTia
             }
 
             // A click is dropped while an earlier click still holds the semaphore.
-            if (_semaphone.CurrentCount <= 0)
+            if (_semaphore.CurrentCount <= 0)
             {
                 VELVEROPenLogger.Logger("[BTMainW] waiting!!!!!");
                 return;
@@ -514,7 +514,7 @@ namespace MiviTia
             // The wait is started on a pool thread and not awaited. The CurrentCount check above
             // is what turns away a second click while one is in progress. Release in finally runs
             // on every path, including the early returns.
-            Task.Run(() => _semaphone.WaitAsync());
+            Task.Run(() => _semaphore.WaitAsync());
 
             try
             {
@@ -564,7 +564,7 @@ namespace MiviTia
             }
             finally
             {
-                _semaphone.Release();
+                _semaphore.Release();
             }
 
             VELVEROPenLogger.Logger("[BTMainW] TrayIcon_Click (-)");
@@ -575,18 +575,18 @@ namespace MiviTia
 
             VELVEROPenLogger.Logger("[BTMainW] KeepAliveBlinkingIcon: " + _keepAliveBlinkingIcon.ToString());
             VELVEROPenLogger.Logger("[BTMainW] Last Status: " + _lastStatus.ToString());
-            // A repeated status is ignored unless _updateFirstime is set, which forces one redraw
+            // A repeated status is ignored unless _updateFirstTime is set, which forces one redraw
             // and is then cleared. The status shown blinking depends on _lastStatus, so both are
             // read before the switch and written only at the end.
-            if (penStatus == _lastStatus && !_updateFirstime)
+            if (penStatus == _lastStatus && !_updateFirstTime)
             {
                 VELVEROPenLogger.Logger("[BTMainW] _jdoe New penStatus same as current status return");
                 return;
             }
 
-            if (_updateFirstime)
+            if (_updateFirstTime)
             {
-                _updateFirstime = false;
+                _updateFirstTime = false;
             }
 
             // A blink that is still running sees the flag cleared and stops, so the new icon is
@@ -845,7 +845,7 @@ namespace MiviTia
                 await UpdateConnectionStatus();
                 // Set after UpdateConnectionStatus so the next call redraws even if the status has
                 // not changed.
-                _updateFirstime = true;
+                _updateFirstTime = true;
                 VELVEROPenLogger.Logger("[BTMainW] Call Update tray icon");
                 await UpdateConnectionStatusTrayIconAsync(_penStatus);
             }

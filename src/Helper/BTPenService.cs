@@ -59,7 +59,7 @@ namespace MiviTia.Helper
         */
         private GattCharacteristic battCharacteristic = null;
         private DeviceWatcher btPenGattServiceWatcher = null;
-        private PnpObjectWatcher gattConnctionWatcher = null;
+        private PnpObjectWatcher gattConnectionWatcher = null;
 
         public string deviceContainerId = null;
         public string ModelNumberString;
@@ -337,7 +337,7 @@ namespace MiviTia.Helper
             //call the battery level changed delegate
             PenBatteryLevelChanged(data[0]);
 
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTService] Characteristic_ValueChanged batterLevel: #############: " + BatteryLevel.ToString());
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTService] Characteristic_ValueChanged batteryLevel: #############: " + BatteryLevel.ToString());
 
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) Characteristic_ValueChanged");
         }
@@ -352,16 +352,16 @@ namespace MiviTia.Helper
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) StartDeviceConnectionWatcher");
             // One watcher serves the process and keeps running across disconnects, so the pen's
             // reconnect is seen through it.
-            if (gattConnctionWatcher != null)
+            if (gattConnectionWatcher != null)
             {
                 MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) StartDeviceConnectionWatcher already started");
                 return;
             }
             // Watches every device container; the handlers pick out the pen by its container id.
-            gattConnctionWatcher = PnpObject.CreateWatcher(PnpObjectType.DeviceContainer, new string[] { "System.Devices.Connected" }, String.Empty);
-            gattConnctionWatcher.Updated += gattConnctionWatcher_Updated;
-            gattConnctionWatcher.Removed += gattConnctionWatcher_Removed;
-            gattConnctionWatcher.Start();
+            gattConnectionWatcher = PnpObject.CreateWatcher(PnpObjectType.DeviceContainer, new string[] { "System.Devices.Connected" }, String.Empty);
+            gattConnectionWatcher.Updated += gattConnectionWatcher_Updated;
+            gattConnectionWatcher.Removed += gattConnectionWatcher_Removed;
+            gattConnectionWatcher.Start();
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) StartDeviceConnectionWatcher");
         }
 
@@ -386,9 +386,9 @@ namespace MiviTia.Helper
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) DeInitializeServiceAsync");
         }
 
-        private async void gattConnctionWatcher_Removed(PnpObjectWatcher sender, PnpObjectUpdate args)
+        private async void gattConnectionWatcher_Removed(PnpObjectWatcher sender, PnpObjectUpdate args)
         {
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnctionWatcher_Removed");
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnectionWatcher_Removed");
             // The semaphore serialises Removed and Updated handlers so connection state and
             // service setup are not changed by two watcher events at once.
             await _semaphore.WaitAsync();
@@ -425,14 +425,14 @@ namespace MiviTia.Helper
             {
                 _semaphore.Release();
             }
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnctionWatcher_Removed");
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnectionWatcher_Removed");
         }
 
-        private async void gattConnctionWatcher_Updated(PnpObjectWatcher sender, PnpObjectUpdate args)
+        private async void gattConnectionWatcher_Updated(PnpObjectWatcher sender, PnpObjectUpdate args)
         {
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnctionWatcher_Updated");
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnectionWatcher_Updated");
             await _semaphore.WaitAsync();
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnctionWatcher_Updated WaitAsync semaphone count = " + _semaphore.CurrentCount);
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnectionWatcher_Updated WaitAsync semaphore count = " + _semaphore.CurrentCount);
             try
             {
                 // System.Devices.Connected is read by text; if it does not parse as "True" or
@@ -440,7 +440,7 @@ namespace MiviTia.Helper
                 object isConnected = args.Properties["System.Devices.Connected"];
                 bool _isConnected = false;
                 bool.TryParse(isConnected.ToString(), out _isConnected);
-                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] gattConnctionWatcher_Updated - isConnected : " + _isConnected);
+                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] gattConnectionWatcher_Updated - isConnected : " + _isConnected);
 
                 // No change in connection state: only re-announce it for the tracked pen and skip
                 // re-initialising or tearing the service down.
@@ -453,7 +453,7 @@ namespace MiviTia.Helper
                             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] call DeviceConnectionUpdated" + _isConnected);
                             DeviceConnectionUpdated(_isConnected);
                         }
-                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnctionWatcher_Updated return!");
+                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnectionWatcher_Updated return!");
                     }
 
                     return;
@@ -503,13 +503,13 @@ namespace MiviTia.Helper
             finally
             {
                 _semaphore.Release();
-                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnctionWatcher_Updated Release semaphone count = " + _semaphore.CurrentCount);
+                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) gattConnectionWatcher_Updated Release semaphore count = " + _semaphore.CurrentCount);
             }
 
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnctionWatcher_Updated");
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnectionWatcher_Updated");
         }
 
-        public async Task GetDeviceInfomation()
+        public async Task GetDeviceInformation()
         {
             // Cleared first so callers see null for any value that could not be read.
             ModelNumberString = null;
@@ -524,7 +524,7 @@ namespace MiviTia.Helper
                     if (device.Name.IndexOf("Galaxy SynoRel Pen") != -1)
                     {
                         string deviceContainerId = "{" + device.Properties["System.Devices.ContainerId"] + "}";
-                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTMainW] GetDeviceInfomation DeviceContainerId:  " + deviceContainerId);
+                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTMainW] GetDeviceInformation DeviceContainerId:  " + deviceContainerId);
                         // Reads are limited to the pen this service is bound to; the local
                         // deviceContainerId shadows the field, hence this.deviceContainerId.
                         if (string.Compare(this.deviceContainerId, deviceContainerId) == 0)
@@ -533,7 +533,7 @@ namespace MiviTia.Helper
                             if (serviceDevice != null)
                             {
                                 IReadOnlyList<GattCharacteristic> modelNumberCharacteristicList  = serviceDevice.GetCharacteristics(GattCharacteristicUuids.ModelNumberString);
-                                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInfomation allchars Count: " + modelNumberCharacteristicList.Count);
+                                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInformation allchars Count: " + modelNumberCharacteristicList.Count);
                                 if (modelNumberCharacteristicList != null && modelNumberCharacteristicList.Count > 0)
                                 {
                                     GattReadResult modelNumberReading = await modelNumberCharacteristicList[0].ReadValueAsync();
@@ -544,7 +544,7 @@ namespace MiviTia.Helper
                                         // Device Information strings are UTF-8; any trailing bytes
                                         // the device sends stay in the string.
                                         ModelNumberString = Encoding.UTF8.GetString(modelNumberData, 0, modelNumberData.Length);
-                                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInfomation ModelNumberString: " + ModelNumberString);
+                                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInformation ModelNumberString: " + ModelNumberString);
                                     }
                                 }
                                 // Each characteristic is read through its own service object,
@@ -557,7 +557,7 @@ namespace MiviTia.Helper
                             if (serviceDevice != null)
                             {
                                 IReadOnlyList<GattCharacteristic> softwareRevisionStringCharacteristicList = serviceDevice.GetCharacteristics(GattCharacteristicUuids.SoftwareRevisionString);
-                                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInfomation allchars Count: " + softwareRevisionStringCharacteristicList.Count);
+                                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInformation allchars Count: " + softwareRevisionStringCharacteristicList.Count);
                                 if (softwareRevisionStringCharacteristicList != null && softwareRevisionStringCharacteristicList.Count > 0)
                                 {
                                     GattReadResult softwareRevisionStringReading = await softwareRevisionStringCharacteristicList[0].ReadValueAsync();
@@ -566,7 +566,7 @@ namespace MiviTia.Helper
                                         byte[] softwareRevisionStringData = new byte[softwareRevisionStringReading.Value.Length];
                                         DataReader.FromBuffer(softwareRevisionStringReading.Value).ReadBytes(softwareRevisionStringData);
                                         SoftwareRevisionString = Encoding.UTF8.GetString(softwareRevisionStringData, 0, softwareRevisionStringData.Length);
-                                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInfomation SoftwareRevisionString: " + SoftwareRevisionString);
+                                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] GetDeviceInformation SoftwareRevisionString: " + SoftwareRevisionString);
                                     }
                                 }
                                 serviceDevice.Dispose();

@@ -1,7 +1,7 @@
 namespace MiviTia.Helper
 {
     /// <summary>
-    /// batterLevel carries the pen's reported battery level.
+    /// batteryLevel carries the pen's reported battery level.
     /// </summary>
-    public delegate void PenBatteryLevelChangedHandler(uint batterLevel);
+    public delegate void PenBatteryLevelChangedHandler(uint batteryLevel);
 }

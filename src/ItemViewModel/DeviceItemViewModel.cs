@@ -15,10 +15,10 @@ namespace MiviTia.ItemViewModel
     /// </summary>
     public class DeviceItemViewModel : NotificationObject
     {
-        public enum ParingState { Idle, OperationAlreadyInProgress, Done }
+        public enum PairingState { Idle, OperationAlreadyInProgress, Done }
 
         private DeviceInformation _deviceInfo;
-        private ParingState _pairingOperationState = ParingState.Idle;
+        private PairingState _pairingOperationState = PairingState.Idle;
         private string _pairingStateString;
         private bool _isPairButtonEnabled = true;
         private bool _isUnpairButtonEnabled = true;
@@ -30,7 +30,7 @@ namespace MiviTia.ItemViewModel
         public DeviceItemViewModel(DeviceInformation deviceInfo)
         {
             _deviceInfo = deviceInfo;
-            UpdateParingStateMessage();
+            UpdatePairingStateMessage();
         }
 
         public DeviceInformation DeviceInfo
@@ -38,7 +38,7 @@ namespace MiviTia.ItemViewModel
             get { return _deviceInfo; }
         }
 
-        public ParingState PairingOperationState
+        public PairingState PairingOperationState
         {
             get { return _pairingOperationState; }
             set { _pairingOperationState = value; }
@@ -135,7 +135,7 @@ namespace MiviTia.ItemViewModel
             }
         }
 
-        public void UpdateParingStateMessage()
+        public void UpdatePairingStateMessage()
         {
             if (DeviceInfo.Pairing.IsPaired)
             {
@@ -151,7 +151,7 @@ namespace MiviTia.ItemViewModel
         {
             _deviceInfo.Update(deviceInfoUpdate);
             NotifyPropertyChanged(() => DeviceInfo);
-            UpdateParingStateMessage();
+            UpdatePairingStateMessage();
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace MiviTia.Page
             }
         }
 
-        public event MouseClickBatteryIcondHandler MouseClickBatteryIcon;
+        public event MouseClickBatteryIconHandler MouseClickBatteryIcon;
 
         /// <summary>
         /// Created lazily on first access. The setter lets callers replace or clear the shared
@@ -69,7 +69,7 @@ namespace MiviTia.Page
         private DispatcherTimer _dispatcherTimer = new DispatcherTimer();
 
         // 베어리 Icon Mouse Down Semaphore
-        private SemaphoreSlim _semaphone = new SemaphoreSlim(1);
+        private SemaphoreSlim _semaphore = new SemaphoreSlim(1);
         private int _mouseLeftClick = 0;
         private bool _isTimerStart = false;
 
@@ -81,7 +81,7 @@ namespace MiviTia.Page
 
             // 설정 Text 초기화
             setting.Content = ResDictionary.Instance.GetText("SAS_BTN_BLUETOOTH_SETTINGS").ToUpper();
-            coppyRight.Content = ResDictionary.Instance.GetText("SAS_TITLE_DESCRIPTION");
+            copyRight.Content = ResDictionary.Instance.GetText("SAS_TITLE_DESCRIPTION");
 
             VELVEROPenService.Instance.PenGattServiceEnabled += Instance_PenGattServiceEnabled;
             VELVEROPenService.Instance.PenBatteryLevelChanged += Instance_PenBatteryLevelChanged;
@@ -328,15 +328,15 @@ namespace MiviTia.Page
             }
         }
 
-        private void Instance_PenBatteryLevelChanged(uint batterLevel)
+        private void Instance_PenBatteryLevelChanged(uint batteryLevel)
         {
-            VELVEROPenLogger.Logger("[BTMainStatus] Instance_PenBatteryLevelChanged batterLevel: ****************************: " + batterLevel.ToString());
+            VELVEROPenLogger.Logger("[BTMainStatus] Instance_PenBatteryLevelChanged batteryLevel: ****************************: " + batteryLevel.ToString());
 
             // The service's stored level is checked rather than the argument, so the two are
             // assumed to agree by the time this event fires.
             if (VELVEROPenService.Instance.BatteryLevel > 0)
             {
-                _viewModel.UpdateDeviceBatteryLevelInfo(batterLevel);
+                _viewModel.UpdateDeviceBatteryLevelInfo(batteryLevel);
             }
         }
 
@@ -394,14 +394,14 @@ namespace MiviTia.Page
                 // bursts of ten are dropped and the count reset rather than queued. The check and
                 // the wait both run on the UI thread, so no other click can take the slot between
                 // them.
-                if (_semaphone.CurrentCount <= 0) // 기존에 Lock이 걸려 있을 경우 더 이상 처리하지 않음
+                if (_semaphore.CurrentCount <= 0) // 기존에 Lock이 걸려 있을 경우 더 이상 처리하지 않음
                 {
                     _mouseLeftClick = 0;
                     return;
                 }
 
-                // The semaphore is released once GetDeviceInfomation has completed or thrown.
-                await _semaphone.WaitAsync();
+                // The semaphore is released once GetDeviceInformation has completed or thrown.
+                await _semaphore.WaitAsync();
 
                 // The counter and timer are reset before the awaited read, so clicks made while it
                 // runs start a fresh burst instead of adding to this one.
@@ -412,7 +412,7 @@ namespace MiviTia.Page
 
                 try
                 {
-                    await VELVEROPenService.Instance.GetDeviceInfomation();
+                    await VELVEROPenService.Instance.GetDeviceInformation();
 
                     if (MouseClickBatteryIcon != null)
                     {
@@ -426,7 +426,7 @@ namespace MiviTia.Page
                 }
                 finally
                 {
-                    _semaphone.Release();
+                    _semaphore.Release();
                 }
             }
         }

@@ -26,7 +26,7 @@ namespace MiviTia.Page
     {
         private BTPairingWindowViewModel _viewModel;
         private bool IsWatcherNeedStart = false;
-        private bool _isBTPairingTyring;
+        private bool _isBTPairingTrying;
         private bool _isPINConfirmed;
         private AutoResetEvent auto = new AutoResetEvent(false);
 
@@ -120,7 +120,7 @@ namespace MiviTia.Page
 
             // Marks the item as busy and disables both buttons until PairAsync returns, so a
             // second click cannot start an overlapping operation.
-            bti.PairingOperationState = DeviceItemViewModel.ParingState.OperationAlreadyInProgress;
+            bti.PairingOperationState = DeviceItemViewModel.PairingState.OperationAlreadyInProgress;
             bti.IsPairButtonEnabled = false;
             bti.IsUnpairButtonEnabled = false;
             bti.PairingStateString = "Pairing.............";
@@ -140,9 +140,9 @@ namespace MiviTia.Page
             switch (result.Status)
             {
                 case DevicePairingResultStatus.Paired:
-                    bti.PairingOperationState = DeviceItemViewModel.ParingState.Done;
+                    bti.PairingOperationState = DeviceItemViewModel.PairingState.Done;
                     _viewModel.HidePairButton();
-                    bti.UpdateParingStateMessage();
+                    bti.UpdatePairingStateMessage();
 
                     VELVEROPenLogger.Logger(String.Format("[DevicePairingResultStatus.Paired] Pen is connected!"));
                     break;
@@ -162,8 +162,8 @@ namespace MiviTia.Page
             pairingObj.PairingRequested -= PairingRequestedHandler;
             // The operation ends and the buttons are re-enabled for every result status,
             // including AccessDenied and Failed, and the text shows the pairing state again.
-            bti.PairingOperationState = DeviceItemViewModel.ParingState.Done;
-            bti.UpdateParingStateMessage();
+            bti.PairingOperationState = DeviceItemViewModel.PairingState.Done;
+            bti.UpdatePairingStateMessage();
             bti.IsPairButtonEnabled = true;
             bti.IsUnpairButtonEnabled = true;
         }
@@ -230,11 +230,11 @@ namespace MiviTia.Page
             DeviceItemViewModel bti = btn.Tag as DeviceItemViewModel;
 
             // Ignores the click while a pair or remove operation is already running on this item.
-            if (bti.PairingOperationState == DeviceItemViewModel.ParingState.OperationAlreadyInProgress)
+            if (bti.PairingOperationState == DeviceItemViewModel.PairingState.OperationAlreadyInProgress)
             {
                 return;
             }
-            bti.PairingOperationState = DeviceItemViewModel.ParingState.OperationAlreadyInProgress;
+            bti.PairingOperationState = DeviceItemViewModel.PairingState.OperationAlreadyInProgress;
             bti.IsPairButtonEnabled = false;
             bti.IsUnpairButtonEnabled = false;
             bti.PairingStateString = "Removing...";
@@ -242,8 +242,8 @@ namespace MiviTia.Page
             await bti.DeviceInfo.Pairing.UnpairAsync();
 
             _viewModel.HidePairButton();
-            bti.UpdateParingStateMessage();
-            bti.PairingOperationState = DeviceItemViewModel.ParingState.Done;
+            bti.UpdatePairingStateMessage();
+            bti.PairingOperationState = DeviceItemViewModel.PairingState.Done;
             bti.IsPairButtonEnabled = true;
             bti.IsUnpairButtonEnabled = true;
             // Clearing the selection makes SelectionChanged return before it scrolls, and leaves
@@ -477,17 +477,17 @@ namespace MiviTia.PageViewModel
         /// <summary>
         /// Update Device Battery Level
         /// </summary>
-        /// <param name="batterLevel"></param>
-        public void UpdateDeviceBatteryLevelInfo(uint batterLevel)
+        /// <param name="batteryLevel"></param>
+        public void UpdateDeviceBatteryLevelInfo(uint batteryLevel)
         {
-            BatteryLevel = batterLevel.ToString();
-            VELVEROPenLogger.Logger(String.Format("batterLevel {0}", batterLevel));
+            BatteryLevel = batteryLevel.ToString();
+            VELVEROPenLogger.Logger(String.Format("batteryLevel {0}", batteryLevel));
 
             // Low-battery handling applies only while connected. Any level below 10, including 0,
             // switches the status to low battery.
             if (_penStatus == VELVEROPenStatus.Connected)
             {
-                if ((0 <= batterLevel) && (batterLevel < 10) )  
+                if ((0 <= batteryLevel) && (batteryLevel < 10) )  
                 {
                     UpdateDeviceConnectionStatus(VELVEROPenStatus.Connected_Low_Battery);
                 }
@@ -504,28 +504,28 @@ namespace MiviTia.PageViewModel
             
             // A level of 0 is treated as unknown and clears the icon. Levels above 100 match no
             // range and leave the previous icon in place.
-            if (batterLevel == 0) //Unknown
+            if (batteryLevel == 0) //Unknown
             {
                 BatteryImagePath = string.Empty;
                 return;
             }
-            else if ((0 < batterLevel) && (batterLevel < 10) )
+            else if ((0 < batteryLevel) && (batteryLevel < 10) )
             {
                 BatteryImagePath = projectPath + "battery_0.png";
             }
-            else if ((10 <= batterLevel) && (batterLevel < 30) )
+            else if ((10 <= batteryLevel) && (batteryLevel < 30) )
             {
                 BatteryImagePath = projectPath + "battery_1.png";
             }
-            else if ((30 <= batterLevel) && (batterLevel < 55) )
+            else if ((30 <= batteryLevel) && (batteryLevel < 55) )
             {
                 BatteryImagePath = projectPath + "battery_2.png";
             }
-            else if ((55 <= batterLevel) && (batterLevel < 80) )
+            else if ((55 <= batteryLevel) && (batteryLevel < 80) )
             {
                 BatteryImagePath = projectPath + "battery_3.png";
             }
-            else if ((80 <= batterLevel) && (batterLevel <= 100) )
+            else if ((80 <= batteryLevel) && (batteryLevel <= 100) )
             {
                 BatteryImagePath = projectPath + "battery_4.png";
             }
@@ -724,19 +724,19 @@ namespace MiviTia.PageViewModel
         /// Only the selected row shows a button. A paired device gets Remove, a pairable one gets
         /// Pair, and a device that is neither gets no button. All other rows are collapsed.
         /// </summary>
-        public void UpdatePairButton(DeviceItemViewModel selctedItem)
+        public void UpdatePairButton(DeviceItemViewModel selectedItem)
         {
             foreach (var item in DeviceItems)
             {
                 item.PairButtonVisibility = Visibility.Collapsed;
                 item.DisconnectButtonVisibility = Visibility.Collapsed;
-                if (item.DeviceInfo.Id == selctedItem.DeviceInfo.Id)
+                if (item.DeviceInfo.Id == selectedItem.DeviceInfo.Id)
                 {
-                    if (selctedItem.DeviceInfo.Pairing.IsPaired)
+                    if (selectedItem.DeviceInfo.Pairing.IsPaired)
                     {
                         item.DisconnectButtonVisibility = Visibility.Visible;
                     }
-                    else if (selctedItem.DeviceInfo.Pairing.CanPair)
+                    else if (selectedItem.DeviceInfo.Pairing.CanPair)
                     {
                         item.PairButtonVisibility = Visibility.Visible;
                     }
