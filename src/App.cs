@@ -40,22 +40,22 @@ namespace MiviTia
 						{
 							Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "TimeMiviTiaRun", "0", RegistryValueKind.String);
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							Trace.WriteLine("check registry exception: " + ex2.Message.ToString());
+							Trace.WriteLine("check registry exception: " + ex.Message.ToString());
 						}
 						try
 						{
-							string text = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "Language", "");
-							if (text == null)
+							string language = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "Language", "");
+							if (language == null)
 							{
-								text = string.Empty;
+								language = string.Empty;
 							}
-							Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "Language", text, RegistryValueKind.String);
+							Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "Language", language, RegistryValueKind.String);
 						}
-						catch (Exception ex3)
+						catch (Exception ex)
 						{
-							Trace.WriteLine("check registry exception: " + ex3.Message.ToString());
+							Trace.WriteLine("check registry exception: " + ex.Message.ToString());
 						}
 					}
 					if ((int)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "SaveLog", 0) == 1)
@@ -64,9 +64,9 @@ namespace MiviTia
 					}
 					VELVEROPenService.Instance.StartBTPenServiceWatcher();
 				}
-				catch (Exception ex4)
+				catch (Exception ex)
 				{
-					Trace.WriteLine("check registry exception: " + ex4.Message.ToString());
+					Trace.WriteLine("check registry exception: " + ex.Message.ToString());
 				}
 			}
 		}

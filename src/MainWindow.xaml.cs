@@ -43,7 +43,7 @@ namespace MiviTia
 
         string projectPath = "pack://Application:,,,/MiviTia;component/Resources/";
 
-        string path = @"HKEY_CURRENT_USER\SOFTWARE\Quavilor\SynoRel Pen Manager";
+        string registryPath = @"HKEY_CURRENT_USER\SOFTWARE\Quavilor\SynoRel Pen Manager";
         private SemaphoreSlim _semaphore = new SemaphoreSlim(1);
         private EventLog _eventLogPower = null;
 
@@ -129,9 +129,9 @@ namespace MiviTia
                 {
                     // The registry is written only when the stored language differs. A missing
                     // value reads as "", which forces the write.
-                    if (ci.Name != (string)Microsoft.Win32.Registry.GetValue(path, "Language", ""))
+                    if (ci.Name != (string)Microsoft.Win32.Registry.GetValue(registryPath, "Language", ""))
                     {
-                        Microsoft.Win32.Registry.SetValue(path, "Language", ci.Name);
+                        Microsoft.Win32.Registry.SetValue(registryPath, "Language", ci.Name);
                     }
                 }
                 catch (Exception ex)
@@ -149,7 +149,7 @@ namespace MiviTia
             if (!resDict)
             {
                 // 241206: to fix issue, use language setting by last time...
-                ResDictionary.Instance.SetResDictionary((string)Microsoft.Win32.Registry.GetValue(path, "Language", ""));
+                ResDictionary.Instance.SetResDictionary((string)Microsoft.Win32.Registry.GetValue(registryPath, "Language", ""));
             }
 
             return resDict;
@@ -240,7 +240,7 @@ namespace MiviTia
 
             // In test mode (registry TestMode = 1) each battery reading is shown as a balloon, for
             // example "Battery Level : 7%".
-            if (GetRegistTreeValue("TestMode") == 1)
+            if (GetRegistryValue("TestMode") == 1)
             {
                 trayIcon.BalloonTipTitle = "Pen";
                 trayIcon.BalloonTipText
@@ -769,11 +769,11 @@ namespace MiviTia
             _isBlinking = false;
         }
 
-        private int GetRegistTreeValue(string KeyName)
+        private int GetRegistryValue(string valueName)
         {
             // This reads a DWORD. A missing key or value returns the default 0, and the cast needs
             // the stored value to be an int.
-            return (int)Microsoft.Win32.Registry.GetValue(path, KeyName, 0);
+            return (int)Microsoft.Win32.Registry.GetValue(registryPath, valueName, 0);
         }
 
         private long GetTimeWindowLogonFromEventLog()
@@ -808,7 +808,7 @@ namespace MiviTia
             {
                 // The value is stored as a decimal string of ticks. If the string is missing or
                 // bad, TryParse gives 0.
-                long.TryParse((string)Microsoft.Win32.Registry.GetValue(path, "TimeMiviTiaRun", "0"), out lTimeTPPM);
+                long.TryParse((string)Microsoft.Win32.Registry.GetValue(registryPath, "TimeMiviTiaRun", "0"), out lTimeTPPM);
                 VELVEROPenLogger.Logger("[BTMainW] GetTimeMiviTiaRun from regedit:  " + lTimeTPPM.ToString());
             }
             catch (Exception ex)
@@ -823,7 +823,7 @@ namespace MiviTia
         {
             try
             {
-                Microsoft.Win32.Registry.SetValue(path, "TimeMiviTiaRun", value.ToString(), RegistryValueKind.String);
+                Microsoft.Win32.Registry.SetValue(registryPath, "TimeMiviTiaRun", value.ToString(), RegistryValueKind.String);
             }
             catch (Exception ex)
             {

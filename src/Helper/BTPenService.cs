@@ -316,7 +316,7 @@ namespace MiviTia.Helper
             {
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] ConfigureServiceForNotificationsAsync  - Exception is occurred!");
             MiviTia.SCommon.VELVEROPenLogger.Logger(ex.Message);
-            DeInitializeServiceAsync();
+            DeInitializeService();
             }
 
             MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) ConfigureServiceForNotificationsAsync");
@@ -369,9 +369,9 @@ namespace MiviTia.Helper
         /// Undoes what InitializeServiceAsync set up, so that the next call binds again. The
         /// connection watcher is left running.
         /// </summary>
-        private void DeInitializeServiceAsync()
+        private void DeInitializeService()
         {
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) DeInitializeServiceAsync");
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (+) DeInitializeService");
             if (battCharacteristic != null)
             {
                 battCharacteristic.ValueChanged -= Characteristic_ValueChanged;
@@ -383,7 +383,7 @@ namespace MiviTia.Helper
                 service = null;
             }
             IsServiceInitialized = false;
-            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) DeInitializeServiceAsync");
+            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) DeInitializeService");
         }
 
         private async void gattConnectionWatcher_Removed(PnpObjectWatcher sender, PnpObjectUpdate args)
@@ -401,7 +401,7 @@ namespace MiviTia.Helper
                    
                     // Tear down before clearing deviceContainerId so the next Battery Service
                     // found can bind as a new pen.
-                    Instance.DeInitializeServiceAsync();
+                    DeInitializeService();
                     deviceContainerId = null;
                     // If other Battery Service interfaces remain, report the first one's enabled
                     // state instead of a disconnect.
@@ -436,22 +436,22 @@ namespace MiviTia.Helper
             try
             {
                 // System.Devices.Connected is read by text; if it does not parse as "True" or
-                // "False", _isConnected stays false and the pen counts as disconnected.
-                object isConnected = args.Properties["System.Devices.Connected"];
-                bool _isConnected = false;
-                bool.TryParse(isConnected.ToString(), out _isConnected);
-                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] gattConnectionWatcher_Updated - isConnected : " + _isConnected);
+                // "False", isConnected stays false and the pen counts as disconnected.
+                object connectedProperty = args.Properties["System.Devices.Connected"];
+                bool isConnected = false;
+                bool.TryParse(connectedProperty.ToString(), out isConnected);
+                MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] gattConnectionWatcher_Updated - isConnected : " + isConnected);
 
                 // No change in connection state: only re-announce it for the tracked pen and skip
                 // re-initialising or tearing the service down.
-                if (IsPenConnected == _isConnected)
+                if (IsPenConnected == isConnected)
                 {
                     if (deviceContainerId == args.Id)
                     {
                         if (DeviceConnectionUpdated != null)
                         {
-                            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] call DeviceConnectionUpdated" + _isConnected);
-                            DeviceConnectionUpdated(_isConnected);
+                            MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] call DeviceConnectionUpdated" + isConnected);
+                            DeviceConnectionUpdated(isConnected);
                         }
                         MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] (-) gattConnectionWatcher_Updated return!");
                     }
@@ -462,17 +462,17 @@ namespace MiviTia.Helper
                 if (deviceContainerId == args.Id)
                 {
                     // Only the pen's own container moves IsPenConnected.
-                    IsPenConnected = _isConnected;
+                    IsPenConnected = isConnected;
 
-                    if (_isConnected)
+                    if (isConnected)
                     {
                         // Re-enumerate Battery Service interfaces on reconnect because the
                         // previous GattDeviceService may no longer be usable after a disconnect.
-                        DeviceInformationCollection PenBatteryDevices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")), new string[] { "System.Devices.ContainerId" });
+                        DeviceInformationCollection penBatteryDevices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")), new string[] { "System.Devices.ContainerId" });
 
-                        if (PenBatteryDevices.Count > 0)
+                        if (penBatteryDevices.Count > 0)
                         {
-                            foreach (var device in PenBatteryDevices)
+                            foreach (var device in penBatteryDevices)
                             {
                                 //browse enumerated device to match the found Pen
                                 if (device.Name.IndexOf("Galaxy SynoRel Pen") != -1)
@@ -485,13 +485,13 @@ namespace MiviTia.Helper
                     }
                     else
                     {
-                        DeInitializeServiceAsync();
+                        DeInitializeService();
                     }
 
                     if (DeviceConnectionUpdated != null)
                     {
-                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] call DeviceConnectionUpdated" + _isConnected);
-                        DeviceConnectionUpdated(_isConnected);
+                        MiviTia.SCommon.VELVEROPenLogger.Logger("[BTPenService] call DeviceConnectionUpdated" + isConnected);
+                        DeviceConnectionUpdated(isConnected);
                     }
                 }
             }

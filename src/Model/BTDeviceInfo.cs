@@ -9,9 +9,9 @@ namespace MiviTia.Model
     /// </summary>
     class BTDeviceInfo
     {
-        public String _deviceName { get; set; }
-        public String _connectStatus { get; set; }
-        public String _batteryLevel { get; set; }
+        public String DeviceName { get; set; }
+        public String ConnectStatus { get; set; }
+        public String BatteryLevel { get; set; }
 
         public BTDeviceInfo()
         { }

@@ -28,7 +28,7 @@ namespace MiviTia.Page
         private bool IsWatcherNeedStart = false;
         private bool _isBTPairingTrying;
         private bool _isPINConfirmed;
-        private AutoResetEvent auto = new AutoResetEvent(false);
+        private AutoResetEvent _pinConfirmedEvent = new AutoResetEvent(false);
 
         public BTPairingWindow()
         {
@@ -202,9 +202,9 @@ namespace MiviTia.Page
                     {
                         _isPINConfirmed = MessageBox.Show(this, "Does this PIN match the one shown on the device?\r\n\r\n" + args.Pin,
                             args.DeviceInformation.Name, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
-                        auto.Set();
+                        _pinConfirmedEvent.Set();
                     }));
-                    auto.WaitOne();
+                    _pinConfirmedEvent.WaitOne();
                     if (_isPINConfirmed)
                     {
                         args.Accept(args.Pin);
@@ -470,8 +470,8 @@ namespace MiviTia.PageViewModel
         public BTMainStatusWindowViewModel(BTDeviceInfo devInfo)
         {
             _deviceInfo = devInfo;
-            DeviceName = devInfo._deviceName;
-            BatteryLevel = devInfo._batteryLevel;
+            DeviceName = devInfo.DeviceName;
+            BatteryLevel = devInfo.BatteryLevel;
         }
 
         /// <summary>
@@ -652,7 +652,7 @@ namespace MiviTia.PageViewModel
         /// </summary>
         public async Task UpdateDeviceItem(DeviceInformationUpdate deviceInfoUpdate)
         {
-            int pairedCount = 0, iii = 0;
+            int pairedCount = 0, itemIndex = 0;
             foreach (var item in DeviceItems)
             {
                 if (item.DeviceInfo.Pairing.IsPaired)
@@ -661,7 +661,7 @@ namespace MiviTia.PageViewModel
                 }
             }
 
-            // iii is the position of the matching item in the list, counted as the loop walks
+            // itemIndex is the position of the matching item in the list, counted as the loop walks
             // through it.
             foreach (var item in DeviceItems)
             {
@@ -672,7 +672,7 @@ namespace MiviTia.PageViewModel
                     if (item.DeviceInfo.Pairing.IsPaired)
                     {
                         // if updated item is already within the paired devices, no need to move position
-                        if (iii <= pairedCount)
+                        if (itemIndex <= pairedCount)
                         {
                             break;
                         }
@@ -689,7 +689,7 @@ namespace MiviTia.PageViewModel
                         // moves to pairedCount - 1. Because it has been removed first, that index
                         // is now the end of the block. For example, with 3 paired items and the
                         // item at index 0, it is re-inserted at index 2.
-                        if (pairedCount > iii)
+                        if (pairedCount > itemIndex)
                         {
                             // change the order of updated item
                             DeviceItems.Remove(item);
@@ -702,7 +702,7 @@ namespace MiviTia.PageViewModel
 
                     break;
                 }
-                iii++;
+                itemIndex++;
             }
         }
 
@@ -844,12 +844,12 @@ namespace MiviTia.SCommon
                 return null;
             }
             // The file is copied into memory so that its handle is closed before parsing starts.
-            MemoryStream myStreamTX = new MemoryStream();
+            MemoryStream memoryStream = new MemoryStream();
             try
             {
                 using (Stream s = File.OpenRead(path))
                 {
-                    s.CopyTo(myStreamTX);
+                    s.CopyTo(memoryStream);
                 }
             }
             catch (Exception ex)
@@ -858,11 +858,11 @@ namespace MiviTia.SCommon
                 return null;
             }
 
-            myStreamTX.Position = 0;
-            xDoc.Load(myStreamTX);
+            memoryStream.Position = 0;
+            xDoc.Load(memoryStream);
 
             XmlNodeList listWord = xDoc.SelectNodes("root/WORD");
-            Dictionary<string, string> dictProduct = new Dictionary<string, string>();
+            Dictionary<string, string> dictWord = new Dictionary<string, string>();
             foreach (XmlNode node in listWord)
             {
                 // Each WORD node must have KEY and VALUE attributes. A missing one throws out of
@@ -870,11 +870,11 @@ namespace MiviTia.SCommon
                 string key = node.Attributes["KEY"].Value;
                 string value = node.Attributes["VALUE"].Value;
                 // If a key appears more than once, the first occurrence wins.
-                if (!dictProduct.ContainsKey(key))
-                    dictProduct.Add(key, value);
+                if (!dictWord.ContainsKey(key))
+                    dictWord.Add(key, value);
             }
 
-            return dictProduct;
+            return dictWord;
         }
 
         public string GetText(string key)

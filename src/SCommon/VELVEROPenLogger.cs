@@ -10,7 +10,7 @@ namespace MiviTia.SCommon
         static object locker = new object();
         private static string _initTime;
         private static int IsSaveLog;
-        private static string tempLog;
+        private static string _logFilePath;
 
         public static void Logger(string logMessage)
         {
@@ -31,7 +31,7 @@ namespace MiviTia.SCommon
                 {
                     try
                     {
-                        using (StreamWriter file = File.AppendText(tempLog))
+                        using (StreamWriter file = File.AppendText(_logFilePath))
                         {
                             file.WriteLine(logText);
                             file.Flush();
@@ -53,7 +53,6 @@ namespace MiviTia.SCommon
             try
             {
                 string logDir;
-                string temp;
 
                 IsSaveLog = 1;
                 // Colons and slashes are stripped so the local date-time string can be used as a
@@ -63,12 +62,11 @@ namespace MiviTia.SCommon
                 logDir = string.Format("{0}\\BTClog\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), _initTime);
                 Directory.CreateDirectory(logDir);
                 
-                temp = Path.Combine(logDir, "log_btcpen.txt");
-                tempLog = temp;
+                _logFilePath = Path.Combine(logDir, "log_btcpen.txt");
 
                 // Creates the empty file up front; any failure here is swallowed, yet IsSaveLog is
                 // already 1.
-                File.AppendAllText(temp, string.Empty);
+                File.AppendAllText(_logFilePath, string.Empty);
             }
             catch (Exception)
             {
