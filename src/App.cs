@@ -34,7 +34,7 @@ namespace MiviTia
 						}
 						catch (Exception ex)
 						{
-							Trace.WriteLine("check registry exception: " + ex.Message.ToString());
+							Trace.WriteLine("check registry exception: " + ex.Message);
 						}
 						try
 						{
@@ -42,7 +42,7 @@ namespace MiviTia
 						}
 						catch (Exception ex)
 						{
-							Trace.WriteLine("check registry exception: " + ex.Message.ToString());
+							Trace.WriteLine("check registry exception: " + ex.Message);
 						}
 						try
 						{
@@ -55,7 +55,7 @@ namespace MiviTia
 						}
 						catch (Exception ex)
 						{
-							Trace.WriteLine("check registry exception: " + ex.Message.ToString());
+							Trace.WriteLine("check registry exception: " + ex.Message);
 						}
 					}
 					if ((int)Registry.GetValue("HKEY_CURRENT_USER\\SOFTWARE\\Quavilor\\SynoRel Pen Manager", "SaveLog", 0) == 1)
@@ -66,7 +66,7 @@ namespace MiviTia
 				}
 				catch (Exception ex)
 				{
-					Trace.WriteLine("check registry exception: " + ex.Message.ToString());
+					Trace.WriteLine("check registry exception: " + ex.Message);
 				}
 			}
 		}

@@ -136,12 +136,12 @@ namespace MiviTia
                 }
                 catch (Exception ex)
                 {
-                    VELVEROPenLogger.Logger("Exception: " + ex.Message.ToString());
+                    VELVEROPenLogger.Logger("Exception: " + ex.Message);
                 }
             }
             catch (Exception ex)
             {
-                VELVEROPenLogger.Logger("Exception SetLanguageDictionary: " + ex.Message.ToString());
+                VELVEROPenLogger.Logger("Exception SetLanguageDictionary: " + ex.Message);
             }
 
             // 241206: Fixed language issue on first boot after installation on OS with Korean Region set.

@@ -300,7 +300,7 @@ namespace MiviTia.Helper
                 // Notify.
                 if (status.Status == GattCommunicationStatus.Success || status.ClientCharacteristicConfigurationDescriptor != GattClientCharacteristicConfigurationDescriptorValue.Notify)
                 {
-                    GattCommunicationStatus statue = await battCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+                    await battCharacteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                 }
 
                 // Read the level once now, since notifications only report later changes and the

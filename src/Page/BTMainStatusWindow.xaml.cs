@@ -361,7 +361,7 @@ namespace MiviTia.Page
         private async void Button_Setting_Click(object sender, RoutedEventArgs e)
         {
             // Opens the system Bluetooth settings page. The launch result is not checked.
-            bool launcherResult = await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
+            await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-settings:bluetooth"));
         }
 
         private void DispatcherTimer_Tick(object sender, EventArgs e)

@@ -144,7 +144,7 @@ namespace MiviTia.Page
                     _viewModel.HidePairButton();
                     bti.UpdatePairingStateMessage();
 
-                    VELVEROPenLogger.Logger(String.Format("[DevicePairingResultStatus.Paired] Pen is connected!"));
+                    VELVEROPenLogger.Logger("[DevicePairingResultStatus.Paired] Pen is connected!");
                     break;
 
                 case DevicePairingResultStatus.AccessDenied:
@@ -274,7 +274,7 @@ namespace MiviTia.Page
             double offset = sv.VerticalOffset;
             // Each row is 56 units high, matching the Height of the item template's Grid. If the
             // template height changes, this value must change with it.
-            double voffset = (double)lvBTDevice.SelectedIndex * (56);        // ITEM_HEIGHT(56)
+            double voffset = lvBTDevice.SelectedIndex * 56;        // ITEM_HEIGHT(56)
             // Scroll only when the selected row plus an 84-unit margin would reach below the
             // visible area. For example, index 10 gives a row offset of 560. With the viewer at
             // offset 0 and ActualHeight 400, 560 + 84 = 644 >= 400, so it scrolls.
@@ -828,7 +828,7 @@ namespace MiviTia.SCommon
             }
             catch (Exception ex)
             {
-                VELVEROPenLogger.Logger("Exception:  " + ex.Message.ToString());
+                VELVEROPenLogger.Logger("Exception:  " + ex.Message);
             }
 
         }
@@ -854,7 +854,7 @@ namespace MiviTia.SCommon
             }
             catch (Exception ex)
             {
-                VELVEROPenLogger.Logger("Can not get Memory stream! " + ex.Message.ToString());
+                VELVEROPenLogger.Logger("Can not get Memory stream! " + ex.Message);
                 return null;
             }
 
@@ -895,7 +895,7 @@ namespace MiviTia.SCommon
             }
             catch (Exception e)
             {
-                VELVEROPenLogger.Logger("Exception: " + e.Message.ToString());
+                VELVEROPenLogger.Logger("Exception: " + e.Message);
             }
 
             return value;
