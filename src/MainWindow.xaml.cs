@@ -265,7 +265,7 @@ namespace MiviTia
             try
             {
                 VELVEROPenLogger.Logger("[BTMainW] StartBTPenWatcher - In");
-                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")), new[] { "System.Devices.ContainerId" });
+                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery), new[] { "System.Devices.ContainerId" });
                 if (devices.Count > 0)
                 {
                     foreach (DeviceInformation deviceInformation in devices)
@@ -342,7 +342,7 @@ namespace MiviTia
             }
             else
             {
-                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")), new[] { "System.Devices.ContainerId" });
+                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery), new[] { "System.Devices.ContainerId" });
                 if (devices.Count > 0)
                 {
                     foreach (DeviceInformation deviceInformation in devices)
@@ -403,7 +403,7 @@ namespace MiviTia
             try
             {
                 VELVEROPenLogger.Logger("[BTMainW] UpdateConnectionStatus - In");
-                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")), new[] { "System.Devices.ContainerId" });
+                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery), new[] { "System.Devices.ContainerId" });
                 if (devices.Count > 0)
                 {
                     foreach (DeviceInformation deviceInformation in devices)

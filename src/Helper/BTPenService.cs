@@ -468,7 +468,7 @@ namespace MiviTia.Helper
                     {
                         // Re-enumerate Battery Service interfaces on reconnect because the
                         // previous GattDeviceService may no longer be usable after a disconnect.
-                        DeviceInformationCollection penBatteryDevices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")), new string[] { "System.Devices.ContainerId" });
+                        DeviceInformationCollection penBatteryDevices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery), new string[] { "System.Devices.ContainerId" });
 
                         if (penBatteryDevices.Count > 0)
                         {

@@ -133,7 +133,7 @@ namespace MiviTia.Page
                 // Lists devices that expose the GATT service with this UUID, together with each
                 // one's container id. The container id is then used to read the device-level
                 // Connected flag.
-                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")),
+                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery),
                                                                     new[] { "System.Devices.ContainerId" });
 
                 if (devices.Count > 0)
@@ -210,7 +210,7 @@ namespace MiviTia.Page
         {
             VELVEROPenLogger.Logger("[BTMainStatus] InitBTPenConnection StartBTPenWatcher - In");
 
-            var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")),
+            var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery),
                                                                 new[] { "System.Devices.ContainerId" });
 
             if (devices.Count > 0)
@@ -292,7 +292,7 @@ namespace MiviTia.Page
             }
             else
             {
-                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(new Guid("{0000180F-0000-1000-8000-00805F9B34Fb}")),
+                var devices = await DeviceInformation.FindAllAsync(GattDeviceService.GetDeviceSelectorFromUuid(GattServiceUuids.Battery),
                                                                     new[] { "System.Devices.ContainerId" });
 
                 if (devices.Count > 0)
