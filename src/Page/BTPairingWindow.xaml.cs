@@ -140,9 +140,7 @@ namespace MiviTia.Page
             switch (result.Status)
             {
                 case DevicePairingResultStatus.Paired:
-                    bti.PairingOperationState = DeviceItemViewModel.PairingState.Done;
                     _viewModel.HidePairButton();
-                    bti.UpdatePairingStateMessage();
 
                     VELVEROPenLogger.Logger("[DevicePairingResultStatus.Paired] Pen is connected!");
                     break;
